@@ -247,6 +247,36 @@ public partial class MainWindow : Window
                 }
             }
         };
+        // The page asks for the native model center and creation windows. They talk to the local
+        // engine, so in the remote workspace (no local engine) the request is ignored.
+        browser.WebMessageReceived += async (_, args) =>
+        {
+            if (_host?.Sidecar is not { } engine)
+            {
+                return;
+            }
+            try
+            {
+                using var message = JsonDocument.Parse(args.WebMessageAsJson);
+                var request = message.RootElement;
+                switch (request.GetProperty("open").GetString())
+                {
+                    case "models":
+                        new ModelCenterWindow(engine).Show();
+                        break;
+                    case "creation":
+                        var book = await engine.ReadBookAsync(request.GetProperty("book").GetString() ?? "");
+                        new CreationWindow(engine, book,
+                            request.TryGetProperty("skill", out var skill) ? skill.GetString() : null,
+                            request.TryGetProperty("chapter", out var chapter) ? chapter.GetInt32() : 1).Show();
+                        break;
+                }
+            }
+            catch (Exception error)
+            {
+                MessageBox.Show(this, "无法打开窗口。\n" + error.Message, "MO write", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        };
         // External links stay outside the workbench window.
         browser.NewWindowRequested += (_, args) =>
         {

@@ -129,6 +129,7 @@ internal sealed class ModelCenterWindow : Window
         _clearKey.Checked += (_, _) => { if (_clearKey.IsChecked == true) _key.Clear(); };
         _key.PasswordChanged += (_, _) => UpdateKeyStatus();
         _clearKey.Checked += (_, _) => UpdateKeyStatus();
+        _clearKey.Unchecked += (_, _) => UpdateKeyStatus();
         _enabled.Checked += (_, _) => UpdateKeyStatus();
         _enabled.Unchecked += (_, _) => UpdateKeyStatus();
         _allowNoKey.ToolTip = "仅 http://localhost、127.0.0.1 或 ::1 可不配置 Key；后端会再次验证地址。";
@@ -233,7 +234,10 @@ internal sealed class ModelCenterWindow : Window
                 p.GetProperty("id").GetString() ?? "",
                 p.GetProperty("name").GetString() ?? "")).ToArray();
             if (_providerPicker.Items.Count > 0)
+            {
                 _providerPicker.SelectedIndex = 0;
+                LoadSelectedProvider();
+            }
             else
                 NewPreset("domestic");
             SetRoutesFromConfig();
