@@ -14,6 +14,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 var data = Environment.GetEnvironmentVariable("WENSHU_DATA") is { Length: > 0 } folder ? folder
     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MOWrite", "data");
+Directory.CreateDirectory(data);
 var options = new JsonSerializerOptions
 {
     Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
