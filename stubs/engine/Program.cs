@@ -59,7 +59,7 @@ app.MapGet("/api/books", () =>
     lock (gate)
     {
         var books = Directory.Exists(Path.Combine(data, "books"))
-            ? Directory.EnumerateFiles(Path.Combine(data, "books"), "*.json").Select(path => JsonNode.Parse(File.ReadAllText(path))!["book"]!.DeepClone())
+            ? Directory.EnumerateFiles(Path.Combine(data, "books"), "*.json").Select(path => LoadBook(Path.GetFileNameWithoutExtension(path))["book"]!.DeepClone())
             : [];
         return Json(new JsonObject { ["books"] = new JsonArray(books.ToArray()) });
     }
