@@ -760,7 +760,8 @@ internal sealed class CreationWindow : Window
             // The output turns read-only instead of disabled, so it stays scrollable while a
             // request runs.
             _inputs.IsEnabled = !working; _output.IsReadOnly = working;
-            _budgetMode.IsEnabled = !working; _maxTokens.IsEnabled = !working;
+            _budgetMode.IsEnabled = !working;
+            _maxTokens.IsEnabled = !working && Equals(_budgetMode.SelectedValue, "manual");
             // Adopt and save are only ever switched off here, never on. After work ends they stay
             // off unless GenerateAsync or a draft restore re-enables them based on the result
             // status.

@@ -171,6 +171,10 @@ public partial class MainWindow : Window
                     previous.Save();
                     _workspaceProfile = previous;
                     await LoadWorkbenchAsync();
+                    if (StartupError.Visibility == Visibility.Visible)
+                    {
+                        throw new InvalidOperationException(StartupError.Text);
+                    }
                 }
                 catch (Exception restoreError)
                 {
@@ -302,12 +306,14 @@ public partial class MainWindow : Window
             }
         }
 
-        // The handler is attached before Source is set so a fast completion cannot be missed. It
-        // is removed in finally so later navigations do not touch a completed task.
+        // The handler is attached before the navigation starts so a fast completion cannot be
+        // missed. It is removed in finally so later navigations do not touch a completed task.
+        // Navigate also starts a navigation when the view already shows this address, where
+        // setting an unchanged Source would not.
         AppView.NavigationCompleted += OnNavigationCompleted;
         try
         {
-            AppView.Source = address;
+            AppView.CoreWebView2!.Navigate(address.AbsoluteUri);
             // The first navigation may take at most 30 seconds before a TimeoutException reaches
             // the loading panel.
             await completion.Task.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken);

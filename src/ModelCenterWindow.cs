@@ -127,7 +127,8 @@ internal sealed class ModelCenterWindow : Window
         _id.ToolTip = "提供方 ID 由预设生成，创建后不可修改。";
         // Ticking clear empties any typed key so the two requests cannot both be pending.
         _clearKey.Checked += (_, _) => { if (_clearKey.IsChecked == true) _key.Clear(); };
-        _key.PasswordChanged += (_, _) => UpdateKeyStatus();
+        // Typing a key unticks clear, for the same reason.
+        _key.PasswordChanged += (_, _) => { if (_key.Password.Length > 0) _clearKey.IsChecked = false; UpdateKeyStatus(); };
         _clearKey.Checked += (_, _) => UpdateKeyStatus();
         _clearKey.Unchecked += (_, _) => UpdateKeyStatus();
         _enabled.Checked += (_, _) => UpdateKeyStatus();
@@ -498,7 +499,7 @@ internal sealed class ModelCenterWindow : Window
             : fallback;
 
     private static string At(string[] values, int index, string fallback = "") =>
-        index < values.Length ? values[index] : fallback;
+        index < values.Length && values[index].Length > 0 ? values[index] : fallback;
 
     /// <summary>
     /// A blank price is written as an explicit null meaning "unknown", never as zero. Invariant
